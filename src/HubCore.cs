@@ -190,8 +190,13 @@ namespace TALVELIA
                 // These Check(true) calls only record that the call before them returned without
                 // throwing.
                 Check(true, "中英文往返保留升级资格与左对齐布局");
-                LanguageTests.CheckChrome();
-                Check(true, "自绘灰色顶部栏及最小化最大化恢复与窗口命中");
+                // Under Mono the window state follows the window manager asynchronously, so the
+                // chrome check runs only on Windows.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                {
+                    LanguageTests.CheckChrome();
+                    Check(true, "自绘灰色顶部栏及最小化最大化恢复与窗口命中");
+                }
                 foreach (string state in new string[] {
                     "progress-writing", "progress-verify", "progress-complete",
                     "progress-failed", "english-progress-verify" })

@@ -207,8 +207,9 @@ namespace TALVELIA {
         protected override CreateParams CreateParams {
             // Adds WS_MAXIMIZEBOX, WS_MINIMIZEBOX and WS_SYSMENU, and removes WS_CAPTION and
             // WS_THICKFRAME. The taskbar still offers minimize and maximize, while WindowChrome
-            // draws the caption and WindowResize handles the edges.
-            get { CreateParams cp = base.CreateParams; cp.Style |= 0x000B0000; cp.Style &= ~0x00C40000; return cp; }
+            // draws the caption and WindowResize handles the edges. WS_EX_DLGMODALFRAME, set
+            // because ShowIcon is false, is cleared too, since Mono draws it as a 3-pixel frame.
+            get { CreateParams cp = base.CreateParams; cp.Style |= 0x000B0000; cp.Style &= ~0x00C40000; cp.ExStyle &= ~0x1; return cp; }
         }
 
         /// <summary>
