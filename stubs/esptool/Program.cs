@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 
 static class Esptool
 {
@@ -82,11 +81,6 @@ static class Esptool
         }
     }
 
-    static bool Same(byte[] a, byte[] b)
-    {
-        using (MD5 md5 = MD5.Create()) return md5.ComputeHash(a).SequenceEqual(md5.ComputeHash(b));
-    }
-
     static int Verify(string board, List<string> rest)
     {
         bool failed = false;
@@ -94,7 +88,7 @@ static class Esptool
         {
             byte[] file = File.ReadAllBytes(pair.Value);
             Console.WriteLine(string.Format("Verifying 0x{0:x} ({0}) bytes @ 0x{1:x8} in flash against {2}...", file.Length, pair.Key, pair.Value));
-            bool same = Same(file, Read(board, pair.Key, file.Length));
+            bool same = file.SequenceEqual(Read(board, pair.Key, file.Length));
             Console.WriteLine(same ? "-- verify OK (digest matched)" : "-- verify FAILED (digest mismatch)");
             failed |= !same;
         }
@@ -117,7 +111,7 @@ static class Esptool
                     Console.WriteLine(string.Format("Writing at 0x{0:x8}... ({1} %)", pair.Key + done, (done + block) * 100 / file.Length));
                 }
             Console.WriteLine(string.Format("Wrote {0} bytes at 0x{1:x8}.", file.Length, pair.Key));
-            if (!Same(file, Read(board, pair.Key, file.Length))) return Fatal("MD5 of file does not match data in flash!");
+            if (!file.SequenceEqual(Read(board, pair.Key, file.Length))) return Fatal("MD5 of file does not match data in flash!");
             Console.WriteLine("Hash of data verified.");
         }
         return 0;
