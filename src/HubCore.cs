@@ -144,6 +144,13 @@ namespace TALVELIA
                 Check(!report.Success(0), "写入缺少校验证据拒绝");
                 report.Feed("Hash of data verified.");
                 Check(report.Success(0) && !report.Success(1), "ESP校验和退出码同时要求");
+                // The signature is read with a progress bar before writing starts; that bar is not
+                // the read-back.
+                UploadReport upload = new UploadReport(1024);
+                upload.Feed("Reading | " + new string('#', 50) + " | 100% 0.01s");
+                upload.Feed("avrdude: writing 1024 bytes to flash");
+                upload.Feed("Writing | " + new string('#', 25) + " | 50% 0.10s");
+                Check(upload.Stage == "正在写入固件" && upload.Progress == 24, "签名读取进度不算作回读校验");
                 // The profile's Sha256 is computed from this 32-byte image, so any later byte
                 // change breaks the hash match.
                 byte[] bin = new byte[32]; bin[0] = 0xE9; bin[12] = 9;

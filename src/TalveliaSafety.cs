@@ -146,8 +146,9 @@ namespace TALVELIA {
                 normalized.Contains("verification mismatch") || normalized.Contains("signature mismatch") ||
                 normalized.Contains("content mismatch")) Fatal = true;
             if (normalized.Contains("writing") || normalized.Contains("write flash")) Stage = "正在写入固件";
-            if (normalized.Contains("verifying") || normalized.Contains("reading on-chip flash") ||
-                normalized.Contains("reading |")) Stage = "正在回读校验";
+            // A read bar before writing starts is the signature read, not the read-back.
+            if (Stage != "等待连接" && (normalized.Contains("verifying") || normalized.Contains("reading on-chip flash") ||
+                normalized.Contains("reading |"))) Stage = "正在回读校验";
             // Written is set either by the start message "writing N bytes to flash" or by "N bytes
             // of flash written". N must be nonzero.
             Match writeStart = Regex.Match(normalized, @"\bwriting ([1-9][0-9]*) bytes? (?:\([^)]*\) )?to flash\b");
@@ -161,9 +162,10 @@ namespace TALVELIA {
             }
             Match percent = Regex.Match(normalized, @"\b([0-9]{1,3})%", RegexOptions.CultureInvariant);
             int progress;
-            if (percent.Success && int.TryParse(percent.Groups[1].Value, out progress) && progress <= 100) {
+            if (Stage != "等待连接" && percent.Success && int.TryParse(percent.Groups[1].Value, out progress) && progress <= 100) {
                 // Writing maps 0–100% to 0–49 and verifying to 50–99, so 100% while verifying
-                // gives 99. Math.Max keeps the bar from moving back.
+                // gives 99; bars before writing starts are not counted. Math.Max keeps the bar
+                // from moving back.
                 int mapped = Stage == "正在回读校验" ? 50 + progress * 49 / 100 : progress * 49 / 100;
                 Progress = Math.Max(Progress, mapped);
             }

@@ -48,6 +48,7 @@ static class Avrdude
         // A board whose flash is not this part's size is of another kind and gives no answer.
         if (flash.Length != size) return Fail("programmer is not responding; not in sync on " + port);
         Console.Error.WriteLine("avrdude: AVR device initialized and ready to accept instructions");
+        Bar("Reading");
         Console.Error.WriteLine("avrdude: Device signature = " + signature + " (" + desc + ")");
         if (noWrite || update == null) { Console.Error.WriteLine("avrdude: no-write mode, flash left as it is"); return 0; }
         Match operation = Regex.Match(update, "^flash:w:(.+):i$");
